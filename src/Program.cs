@@ -65,23 +65,23 @@ internal static class Launcher {
                 string expected;
                 // Any file entry not listed in the checksum table aborts the whole run.
                 if (!manifest.TryGetValue(e.FullName, out expected)) throw new InvalidDataException("运行包存在未验证文件。");
-                string t=SafePath(root, e.FullName);
+                string target=SafePath(root, e.FullName);
                 bool needsWrite=true;
-                if (File.Exists(t)) {
+                if (File.Exists(target)) {
                     // A file already on disk with the expected hash is kept, so a relaunch
                     // rewrites only changed or damaged files.
-                    needsWrite=!string.Equals(FileHash(t), expected, StringComparison.OrdinalIgnoreCase);
+                    needsWrite=!string.Equals(FileHash(target), expected, StringComparison.OrdinalIgnoreCase);
                 }
                 if (needsWrite) {
-                    Directory.CreateDirectory(Path.GetDirectoryName(t));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
                     // Data goes to a unique temp file and is checked before it replaces the
                     // target. The finally block removes the temp file if anything fails.
-                    string temp=t+".tmp."+Guid.NewGuid().ToString("N");
+                    string temp=target+".tmp."+Guid.NewGuid().ToString("N");
                     try {
                         using (Stream input=e.Open(), output=new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) input.CopyTo(output);
                         if (!string.Equals(FileHash(temp), expected, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("运行包校验失败："+e.FullName);
-                        if (File.Exists(t)) File.Delete(t);
-                        File.Move(temp, t);
+                        if (File.Exists(target)) File.Delete(target);
+                        File.Move(temp, target);
                     } finally {
                         if (File.Exists(temp)) File.Delete(temp);
                     }
