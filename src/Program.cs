@@ -50,9 +50,9 @@ internal static class Launcher {
                 using (Stream s = Payload()) using (ZipArchive z=new ZipArchive(s, ZipArchiveMode.Read, false)) {
             var manifestEntry = z.GetEntry("SHA256SUMS.txt") ?? throw new InvalidDataException("运行包文件校验表缺失。");
             Dictionary<string,string> manifest=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-            using (StreamReader mr=new StreamReader(manifestEntry.Open(), System.Text.Encoding.UTF8)) {
-                while (!mr.EndOfStream) {
-                    string line=mr.ReadLine();
+            using (StreamReader reader=new StreamReader(manifestEntry.Open(), System.Text.Encoding.UTF8)) {
+                while (!reader.EndOfStream) {
+                    string line=reader.ReadLine();
                     if (string.IsNullOrWhiteSpace(line)) continue;
                     // Each line is a 64-digit hash, two spaces, then the entry name, so at least
                     // 67 characters leaves a non-empty name. A duplicate name makes Add throw.
